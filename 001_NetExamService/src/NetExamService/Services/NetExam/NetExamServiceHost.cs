@@ -12,5 +12,9 @@ namespace NetExamService.Services.NetExam
         }
 
         public delegate ServiceHost HostFactory();
+
+        internal class n
+        {
+        }
     }
 }
