@@ -144,9 +144,9 @@ namespace ReportGenerator
             {
                 workbook.Application.ActiveWindow.FreezePanes = false;
                 worksheet.Activate();
-                // The panes freeze above and left of the selected cell. Both numbers feed Cells
-                // directly, so setting just one of them leaves the other at 0.
-                worksheet.Cells[FreezeRowNumber, FreezeColumNumber].Select();
+                // The panes freeze above and left of the selected cell. A number left at 0 selects
+                // the first row or column, so nothing is frozen along it.
+                worksheet.Cells[Math.Max(FreezeRowNumber, 1), Math.Max(FreezeColumNumber, 1)].Select();
                 workbook.Application.ActiveWindow.FreezePanes = true;
             }
 
