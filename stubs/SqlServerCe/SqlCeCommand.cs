@@ -78,11 +78,16 @@ namespace System.Data.SqlServerCe
             Inner.Parameters.Clear();
             foreach (DbParameter parameter in _parameters)
             {
-                Inner.Parameters.Add(parameter as SQLiteParameter ?? new SQLiteParameter(parameter.ParameterName, parameter.DbType)
+                var handedOn = parameter as SQLiteParameter ?? new SQLiteParameter(parameter.ParameterName)
                 {
                     Direction = parameter.Direction,
                     Value = parameter.Value ?? DBNull.Value,
-                });
+                };
+                if (parameter is SqlCeParameter ceParameter && ceParameter.IsTyped)
+                {
+                    handedOn.DbType = parameter.DbType;
+                }
+                Inner.Parameters.Add(handedOn);
             }
             return Inner;
         }

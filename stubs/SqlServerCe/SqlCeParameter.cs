@@ -26,7 +26,18 @@ namespace System.Data.SqlServerCe
             Value = value;
         }
 
-        public override DbType DbType { get; set; } = DbType.String;
+        private DbType? _dbType;
+
+        /// <summary>
+        /// Until it is set, SQLite takes the type from the value, as ADO.NET parameters do.
+        /// </summary>
+        public override DbType DbType
+        {
+            get => _dbType ?? DbType.String;
+            set => _dbType = value;
+        }
+
+        internal bool IsTyped => _dbType != null;
 
         public override ParameterDirection Direction { get; set; } = ParameterDirection.Input;
 
@@ -44,6 +55,6 @@ namespace System.Data.SqlServerCe
 
         public override object Value { get; set; }
 
-        public override void ResetDbType() => DbType = DbType.String;
+        public override void ResetDbType() => _dbType = null;
     }
 }
