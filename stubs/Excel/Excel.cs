@@ -318,8 +318,12 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Columns get the width of their longest text outside merged cells; row heights are not kept.</summary>
         public object AutoFit()
         {
+            if (!_columns)
+            {
+                return true;
+            }
             var merged = Worksheet.Ranges.Values.Where(r => r.MergeCells && r.Address.Contains(":")).ToList();
-            for (int column = Column; _columns && column <= Column2; column++)
+            for (int column = Column; column <= Column2; column++)
             {
                 int width = Worksheet.Ranges.Values
                     .Where(c => c.Column == column && c.Column2 == column && c.Row == c.Row2 && c.Row >= Row && c.Row <= Row2 && c._value != null)
