@@ -131,6 +131,14 @@ namespace ExamCentre.Tests.Service
             Assert.True(service.Initialize("3", "pc-banned"));
             service.Unregister("3");
 
+            // A ban that ran out without a connection no longer shortens the next one.
+            NetExamClientManager.BanPC("pc-banned", TimeSpan.FromMilliseconds(100));
+            Thread.Sleep(1000);
+            NetExamClientManager.BanPC("pc-banned", TimeSpan.FromMilliseconds(800));
+            Assert.False(service.Initialize("3", "pc-banned"));
+            // A blank workstation identifier has no workstation ban to look up.
+            Assert.True(service.Initialize("10", " "));
+
             NetExamClientManager.BanPC("pc-banned", TimeSpan.FromHours(1));
             Assert.False(service.Initialize("3", "pc-banned"));
             NetExamClientManager.BanPC("pc-banned", TimeSpan.Zero);
@@ -191,6 +199,10 @@ namespace ExamCentre.Tests.Service
 
             service.GetBonusTicket("5");
             service.SendActiveBonusBlock("5", new List<int> { 1 });
+            var changed = new List<string>();
+            client.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+            service.GetBonusTicket("5");
+            Assert.Contains(nameof(client.TicketActiveBlocks), changed);
             Assert.Equal(new[] { 1, 2 }, client.TicketActiveBlocks.Select(q => q.Num));
             var lesson = client.TicketActiveBlocksForLesson;
             Assert.Equal(Enumerable.Range(1, 20), lesson.Select(q => q.Num));

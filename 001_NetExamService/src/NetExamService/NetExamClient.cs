@@ -146,7 +146,11 @@ namespace NetExamService
             set
             {
                 this.UpdateProperty(() => TicketBonus, ref _bonusTicket, value,
-                    () => Logger.Debug("NetExamClient[{0}]: TicketBonus changed", _id));
+                    () =>
+                    {
+                        Logger.Debug("NetExamClient[{0}]: TicketBonus changed", _id);
+                        OnBlocksChanged(notifyBlocksChanged: false);
+                    });
             }
         }
 
@@ -157,7 +161,7 @@ namespace NetExamService
                 OnPropertyChanged(() => Blocks);
             }
             // The derived block views depend on both Blocks and TicketBonus, so they are
-            // re-notified whenever the block list changes.
+            // re-notified whenever the block list or the bonus ticket changes.
             OnPropertyChanged(() => TicketActiveBlocks);
             OnPropertyChanged(() => TicketActiveBlocksForLesson);
         }

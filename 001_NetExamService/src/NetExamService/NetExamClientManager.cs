@@ -179,7 +179,8 @@ namespace NetExamService
 
             // Bans add up: an active ban is extended from its current end time, otherwise the ban
             // runs from now. Two 5-minute bans in a row end 10 minutes from now.
-            _banStorage[key] = _banStorage.GetValueOrDefault(key, DateTime.Now).Add(banTime);
+            var banEnd = _banStorage.GetValueOrDefault(key, DateTime.Now);
+            _banStorage[key] = (banEnd > DateTime.Now ? banEnd : DateTime.Now).Add(banTime);
         }
 
         private static void RemovePCBan(string uniquePCIdentifier)
@@ -188,7 +189,7 @@ namespace NetExamService
 
             var key = GetBanKeyForPC(uniquePCIdentifier);
 
-            _banStorage.Remove(key);
+            if (key != null) _banStorage.Remove(key);
         }
 
         private static void RemoveBan(string clientId)
@@ -223,10 +224,12 @@ namespace NetExamService
             // missing or idle entry may be taken over.
             if (servClient == null || !servClient.IsOpened)
             {
-                // Check bans
-                if ((!_banStorage.TryGetValue(clientId, out var banDateTime)
-                     && !_banStorage.TryGetValue(GetBanKeyForPC(pcUniqueID), out banDateTime))
-                    || (DateTime.Now > banDateTime))
+                // Check bans: the connection is allowed only while neither the client's nor the
+                // workstation's ban is active.
+                var pcBanKey = GetBanKeyForPC(pcUniqueID);
+                if ((!_banStorage.TryGetValue(clientId, out var banDateTime) || (DateTime.Now > banDateTime))
+                    && ((pcBanKey == null) || !_banStorage.TryGetValue(pcBanKey, out banDateTime)
+                        || (DateTime.Now > banDateTime)))
                 {
                     // Both bans are cleared once the connection is allowed, so expired entries do
                     // not build up.
@@ -264,10 +267,14 @@ namespace NetExamService
             Logger.Info("Uninitalize: cli{0}", client.ID);
 
             // A client that is already gone raises no second disconnect event.
-            if ((_clients != null) && _clients.ContainsKey(client.ID))
+            bool removed;
+            lock (_clients)
             {
-                _clients.Remove(client.ID);
+                removed = _clients.Remove(client.ID);
+            }
 
+            if (removed)
+            {
                 InvokeOnClientDisconnectEvent(client);
 
                 Trace.WriteLine($"Client {client.ID} unregistered");
@@ -284,12 +291,21 @@ namespace NetExamService
         internal static void ResetTimer(string id)
         {
             // An unknown id does nothing.
-            _clients.GetValueOrDefault(id)?.Do(x => x.ResetTimeout());
+            NetExamClient client;
+            lock (_clients)
+            {
+                client = _clients.GetValueOrDefault(id);
+            }
+            client?.Do(x => x.ResetTimeout());
         }
 
         public static NetExamClient GetClient(string id)
         {
-            var tmpClient = _clients.GetValueOrDefault(id);
+            NetExamClient tmpClient;
+            lock (_clients)
+            {
+                tmpClient = _clients.GetValueOrDefault(id);
+            }
             if (tmpClient == null)
             {
                 // Returns null for an unknown id after logging a warning, so callers must check
@@ -322,7 +338,10 @@ namespace NetExamService
                 return false;
             }
 
-            return !_clients.TryGetValue(computerName, out var client) || !client.IsOpened;
+            lock (_clients)
+            {
+                return !_clients.TryGetValue(computerName, out var client) || !client.IsOpened;
+            }
         }
 
         private static void CheckClientStates()

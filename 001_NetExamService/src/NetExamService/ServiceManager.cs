@@ -182,6 +182,7 @@ namespace NetExamService
                     catch (Exception ex)
                     {
                         Logger.Error(ex, $"Service {type.Name} failed to start.");
+                        host.Abort();
                         throw;
                     }
 

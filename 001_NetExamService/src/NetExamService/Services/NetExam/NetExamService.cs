@@ -317,7 +317,7 @@ namespace NetExamService.Services.NetExam
 
         public TicketDetails GetTicketDetails(string id)
         {
-            return NetExamClientManager.GetClient(id).TicketDetails;
+            return NetExamClientManager.GetClient(id).Return(x => x.TicketDetails, null);
         }
 
         public EServerVersion GetServerVersion()
