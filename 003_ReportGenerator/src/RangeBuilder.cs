@@ -335,7 +335,7 @@ namespace ReportGenerator
             // subranges can enlarge it.
             if (InteriorColor != null)
             {
-                rangeSheet.Interior.Color = InteriorColor;
+                rangeSheet.Interior.Color = ColorTranslator.ToOle(InteriorColor.Value);
             }
 
             if (ColumnWidth != null)

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Microsoft.Office.Interop.Excel;
 using System.IO;
+using System.Linq;
 
 namespace ReportGenerator
 {
@@ -60,8 +61,9 @@ namespace ReportGenerator
             foreach (KeyValuePair<string, StyleBuilder> pair in this.StyleDictionary)
                 pair.Value.Build(excelWorkbook);
 
-            // Sheets are built in dictionary enumeration order, not in order of Number.
-            foreach (KeyValuePair<int, SheetBuilder> pair in SheetDictionary)
+            // Sheets are built in order of Number, so building one never deletes a sheet built
+            // before it.
+            foreach (KeyValuePair<int, SheetBuilder> pair in SheetDictionary.OrderBy(item => item.Key))
             {
                 Worksheet sheet = pair.Value.Build(excelWorkbook);
                 excelWorksheets.Add(sheet);
@@ -101,8 +103,8 @@ namespace ReportGenerator
 
             // Every sheet is cleared, and all but the last remaining one are deleted, because a
             // workbook cannot be left with no sheets; the survivor is renamed to the default name.
-            // The loop deletes from the collection it enumerates.
-            foreach (Microsoft.Office.Interop.Excel.Worksheet sheet in excelWorkbook.Sheets)
+            // The loop runs over a copy of the collection it deletes from, so no sheet is skipped.
+            foreach (Microsoft.Office.Interop.Excel.Worksheet sheet in excelWorkbook.Sheets.Cast<Worksheet>().ToList())
             {
                 sheet.UsedRange.Clear();
                 if (excelWorkbook.Sheets.Count > 1)

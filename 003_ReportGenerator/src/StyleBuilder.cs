@@ -53,18 +53,16 @@ namespace ReportGenerator
             excelStyle.IncludePatterns = false;
             excelStyle.IncludeProtection = false;
 
-            // Either colour turns on both the font and the pattern groups. Setting only an
-            // interior colour therefore also applies this style's font settings.
+            // Excel takes colours as OLE colour values. The font colour turns on the font group
+            // and the interior colour the pattern group.
             if (FontColor.HasValue)
             {
-                excelStyle.Font.Color = FontColor.Value;
+                excelStyle.Font.Color = ColorTranslator.ToOle(FontColor.Value);
                 excelStyle.IncludeFont = true;
-                excelStyle.IncludePatterns = true;
             }
             if (InteriorColor.HasValue)
             {
-                excelStyle.Interior.Color = InteriorColor.Value;
-                excelStyle.IncludeFont = true;
+                excelStyle.Interior.Color = ColorTranslator.ToOle(InteriorColor.Value);
                 excelStyle.IncludePatterns = true;
             }
 
@@ -105,7 +103,7 @@ namespace ReportGenerator
                 {
                     excelStyle.Borders[borderData.Key].Weight = XlBorderWeight.xlThin;
                     excelStyle.Borders[borderData.Key].LineStyle = XlLineStyle.xlContinuous;
-                    excelStyle.Borders[borderData.Key].Color = borderData.Value;
+                    excelStyle.Borders[borderData.Key].Color = ColorTranslator.ToOle(borderData.Value);
                 }
             }
             // Returns the name so callers can use it to apply the style to ranges.

@@ -27,7 +27,7 @@ namespace ExamCentre.Tests.ReportGenerator
             book = book ?? new Application().Workbooks.Add();
             IList<Worksheet> sheets = new List<Worksheet>();
             report.Build(book, ref sheets);
-            Assert.Equal(report.SheetDictionary.Values.Select(s => s.Name), sheets.Select(s => s.Name));
+            Assert.Equal(report.SheetDictionary.Values.OrderBy(s => s.Number).Select(s => s.Name), sheets.Select(s => s.Name));
             return book;
         }
 
@@ -106,19 +106,25 @@ namespace ExamCentre.Tests.ReportGenerator
         {
             ReportBuilder report = Unsaved();
             report.AddStyle("Fill").SetInteriorColor(Color.Yellow);
+            report.AddStyle("Ink").SetFontColor(Color.Blue);
             report.AddStyle("Edges").SetNumberFormat("0.00").SetBorder(XlBordersIndex.xlEdgeLeft)
                 .SetBorder(XlBordersIndex.xlEdgeTop).SetBorder(XlBordersIndex.xlEdgeTop, Color.Red);
-            report.AddSheet("S", 0);
+            report.AddSheet("S", 0).AddRangeDown(0, 0).SetInteriorColor(Color.Green);
 
             Workbook book = Build(report, Build(report));
 
             Style fill = book.Styles.Cast<Style>().Single(s => s.Name == "Fill");
-            Assert.Equal(new[] { false, false, false, true, true, false },
+            Assert.Equal(new[] { false, false, false, false, true, false },
                 new[] { fill.IncludeNumber, fill.IncludeAlignment, fill.IncludeBorder, fill.IncludeFont, fill.IncludePatterns, fill.IncludeProtection });
+            Assert.Equal(ColorTranslator.ToOle(Color.Yellow), fill.Interior.Color);
+            Style ink = book.Styles.Cast<Style>().Single(s => s.Name == "Ink");
+            Assert.Equal((true, false), (ink.IncludeFont, ink.IncludePatterns));
+            Assert.Equal(ColorTranslator.ToOle(Color.Blue), ink.Font.Color);
+            Assert.Equal(ColorTranslator.ToOle(Color.Green), book.Worksheets[1].Cells[1, 1].Interior.Color);
             Style edges = book.Styles.Cast<Style>().Single(s => s.Name == "Edges");
             Assert.Equal(new[] { true, true, false }, new[] { edges.IncludeNumber, edges.IncludeBorder, edges.IncludeFont });
-            Assert.Equal(Color.Red, edges.Borders[XlBordersIndex.xlEdgeTop].Color);
-            Assert.Equal(Color.Black, edges.Borders[XlBordersIndex.xlEdgeLeft].Color);
+            Assert.Equal(ColorTranslator.ToOle(Color.Red), edges.Borders[XlBordersIndex.xlEdgeTop].Color);
+            Assert.Equal(ColorTranslator.ToOle(Color.Black), edges.Borders[XlBordersIndex.xlEdgeLeft].Color);
             Assert.Equal(XlBorderWeight.xlThin, edges.Borders[XlBordersIndex.xlEdgeLeft].Weight);
         }
 
@@ -154,6 +160,19 @@ namespace ExamCentre.Tests.ReportGenerator
             Assert.Null(book.Worksheets[1].Cells[1, 1].Value);
             Assert.DoesNotContain("stale", File.ReadAllText(report.Path));
             Directory.Delete(report.Folder, true);
+        }
+
+        [Fact]
+        public void Build_KeepsEverySheetWhenAddedOutOfNumberOrder()
+        {
+            ReportBuilder report = Unsaved();
+            report.AddSheet("Two", 2);
+            report.AddSheet("Three", 3);
+            report.AddSheet("One", 1);
+
+            Workbook book = Build(report);
+
+            Assert.Equal(new[] { "Лист1", "One", "Two", "Three" }, book.Sheets.Cast<Worksheet>().Select(s => s.Name));
         }
 
         [Fact]
