@@ -60,11 +60,13 @@ namespace ExamCentre.Tests.Migrator
                 Execute(target, "INSERT INTO TicketCategories VALUES (@p0)", 1);
             }
 
-            Assert.Equal(0, Program.Main(new[] {"--mode", "user-data", "--sdf", In("source.sdf"), "--sqlite", In("target.sqlite3")}));
+            Assert.Equal(0, Program.Main(new[] {"--mode", "user-data", "--sdf", In("source.sdf"), "--sqlite", In("target.sqlite3"), "--delete-source"}));
 
             Assert.Equal("1|9", Read(In("target.sqlite3"), "SELECT Id, DbVersion FROM DBVERSION"));
             Assert.Equal("1", Read(In("target.sqlite3"), "SELECT Id FROM TicketCategories"));
             Assert.Equal("10|2\n20|3\n30|4", Read(In("target.sqlite3"), "SELECT Id, CategoryType FROM Students ORDER BY Id"));
+            // "--delete-source" removes the database given by "--sdf".
+            Assert.False(File.Exists(In("source.sdf")));
         }
 
         [SqliteFact]

@@ -261,9 +261,8 @@ namespace SSCEToSQLiteMigrator
             }
 
             Log("Удаляем исходную базу...");
-            // Deletes by _databaseFolder, not _sscePath, so with "--sdf" a different file from the
-            // one read may be removed.
-            File.Delete(Path.Combine(_databaseFolder, SsceDatabaseFile));
+            // Deletes the database that was read, the one given by "--sdf" when it is set.
+            File.Delete(_sscePath);
             Log("Удаление завершено");
         }
 
@@ -280,7 +279,7 @@ namespace SSCEToSQLiteMigrator
             var sourceContext = new NetExamDbContext(new SqlCeConnection(SsceConnectionString), true);
             var sqLiteConnection = new SQLiteConnection(SqLiteConnectionString);
             sqLiteConnection.Open();
-            var destContext = new NetExamDbContext(sqLiteConnection, false);
+            var destContext = new NetExamDbContext(sqLiteConnection, true);
             sourceContext.Configuration.AutoDetectChangesEnabled = false;
             destContext.Configuration.AutoDetectChangesEnabled = false;
 
@@ -289,9 +288,11 @@ namespace SSCEToSQLiteMigrator
 
             var current = 0;
 
-            // An empty table returns immediately; no records are copied.
+            // An empty table closes both databases and returns; no records are copied.
             if (recordsCount == 0)
             {
+                sourceContext.Dispose();
+                destContext.Dispose();
                 return;
             }
 
@@ -407,7 +408,7 @@ namespace SSCEToSQLiteMigrator
                     {
                         Log($"Переносим данные в целевую базу...");
                         // One multi-row INSERT with numbered parameters, such as (@id0, ...),
-                        // (@id1, ...); an empty source table yields "VALUES ;", which fails.
+                        // (@id1, ...); an empty source table inserts nothing.
                         var values = string.Join(", ", versionsData.Select((it, i) => $"(@id{i}, @dbVersion{i}, @contentVersion{i}, @updateTime{i})"));
                         command.CommandText = $"INSERT INTO DBVERSION (Id, DbVersion, ContentVersion, UpdateTime) VALUES {values};";
                         for (var i = 0; i < versionsData.Count; i++)
@@ -420,7 +421,10 @@ namespace SSCEToSQLiteMigrator
                             // 14:05:00".
                             command.Parameters.AddWithValue($"@updateTime{i}", it.UpdateTime.ToString("yyyy-MM-dd HH:mm:ss"));
                         }
-                        command.ExecuteNonQuery();
+                        if (versionsData.Any())
+                        {
+                            command.ExecuteNonQuery();
+                        }
                     }
 
                     List<SystemRegistryData> systemRegistryDatas = new List<SystemRegistryData>();
@@ -458,7 +462,10 @@ namespace SSCEToSQLiteMigrator
                             command.Parameters.AddWithValue($"@key{i}", it.KEY);
                             command.Parameters.AddWithValue($"@value{i}", it.VALUE);
                         }
-                        command.ExecuteNonQuery();
+                        if (systemRegistryDatas.Any())
+                        {
+                            command.ExecuteNonQuery();
+                        }
                     }
                     Log("Копирование информации о версиях завершено");
                 }
