@@ -122,6 +122,8 @@ namespace ExamCentre.Tests.Service
         public void PcBansAddUpAndZeroBanLiftsThem()
         {
             var service = _fixture.Connect();
+            // The first call opens the channel, which can take longer than the bans below last.
+            service.Ping();
 
             NetExamClientManager.BanPC("pc-banned", TimeSpan.FromMilliseconds(600));
             NetExamClientManager.BanPC("pc-banned", TimeSpan.FromMilliseconds(600));
