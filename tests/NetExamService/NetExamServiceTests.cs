@@ -34,6 +34,8 @@ namespace ExamCentre.Tests.Service
             Address = $"net.tcp://localhost:{((IPEndPoint)listener.LocalEndpoint).Port}/NetExamService";
             listener.Stop();
             _host.AddServiceEndpoint(typeof(INetExamService), SrvParams.SrvBinding, Address);
+            // StartServices raises the host's session limits before it opens it; without them the tests' channels outnumber the default.
+            typeof(ServiceManager).GetMethod("FixServiceParameters", BindingFlags.NonPublic | BindingFlags.Static).Invoke(null, new object[] { _host });
             _host.Open();
         }
 
