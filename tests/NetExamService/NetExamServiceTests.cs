@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -25,6 +26,7 @@ namespace ExamCentre.Tests.Service
     public sealed class ServiceHostFixture : IDisposable
     {
         private readonly ServiceHost _host = new NetExamServiceHost();
+        private readonly List<IClientChannel> _channels = new List<IClientChannel>();
 
         public ServiceHostFixture()
         {
@@ -41,9 +43,22 @@ namespace ExamCentre.Tests.Service
 
         public string Address { get; }
 
-        public INetExamService Connect() => new ChannelFactory<INetExamService>(SrvParams.SrvBinding, Address).CreateChannel();
+        /// <summary>
+        /// Every channel stays open until the fixture ends, as a workstation's does: a channel left to the collector
+        /// closes at a random moment, and Mono's listener can then reset a connection that arrives meanwhile.
+        /// </summary>
+        public INetExamService Connect()
+        {
+            var channel = new ChannelFactory<INetExamService>(SrvParams.SrvBinding, Address).CreateChannel();
+            _channels.Add((IClientChannel)channel);
+            return channel;
+        }
 
-        public void Dispose() => _host.Abort();
+        public void Dispose()
+        {
+            _channels.ForEach(channel => channel.Abort());
+            _host.Abort();
+        }
     }
 
     public class NetExamServiceTests : IClassFixture<ServiceHostFixture>
@@ -101,8 +116,9 @@ namespace ExamCentre.Tests.Service
         public void ActiveClientBlocksSecondConnectionAndIdleOneIsTakenOverThenSwept()
         {
             var service = _fixture.Connect();
-            var dropped = new List<string>();
-            ClinetDisconnect onDisconnect = client => dropped.Add(client.ID);
+            // The sweep raises the event on its own thread, after the client is gone.
+            var dropped = new ConcurrentQueue<string>();
+            ClinetDisconnect onDisconnect = client => dropped.Enqueue(client.ID);
             NetExamClientManager.OnClientDisconnect += onDisconnect;
 
             Assert.True(service.Initialize("2", "pc-2"));
@@ -113,7 +129,7 @@ namespace ExamCentre.Tests.Service
             Assert.True(service.Initialize("2", "pc-other"));
 
             NetExamClientManager.GetClient("2")?.Do(c => c.InactivityThreshold = TimeSpan.FromMilliseconds(50));
-            WaitFor(() => NetExamClientManager.GetClient("2") == null);
+            WaitFor(() => NetExamClientManager.GetClient("2") == null && dropped.Contains("2"));
             NetExamClientManager.OnClientDisconnect -= onDisconnect;
 
             Assert.Null(NetExamClientManager.GetClient("2"));
