@@ -1,6 +1,6 @@
 // Stand-in for Microsoft.Office.Interop.Excel, the interop assembly of Excel. Excel is a host
 // program these machines lack, so this plain assembly keeps a workbook in memory, with only the
-// types and members that 003_ReportGenerator and its example call; SaveAs writes what the
+// types and members that ReportGenerator and its example call; SaveAs writes what the
 // workbook holds as plain text, one sheet after another. Enum values are Excel's own.
 using System;
 using System.Collections;
