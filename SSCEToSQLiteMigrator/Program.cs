@@ -115,20 +115,20 @@ namespace SSCEToSQLiteMigrator
                 _databaseFolder = args.Last();
                 // A content file with no user database means there is nothing to migrate; only the
                 // content file may be removed.
-                if (File.Exists($@"{_databaseFolder}\content.sdf") && !File.Exists($@"{_databaseFolder}\database.sdf"))
+                if (File.Exists($@"{_databaseFolder}\{SsceContentFile}") && !File.Exists($@"{_databaseFolder}\{SsceDatabaseFile}"))
                 {
                     Log("Целевая база не содержит пользовательских данных");
                     if (args.Contains(DeleteSourceKey))
                     {
                         Log("Удаляем старую базу");
-                        File.Delete($@"{_databaseFolder}\content.sdf");
+                        File.Delete($@"{_databaseFolder}\{SsceContentFile}");
                     }
                     return;
                 }
                 // An existing SQLite file ends the run, so a repeated update never migrates twice;
                 // the DBVERSION and SystemRegistry CREATE TABLE statements would fail on a second
                 // run anyway.
-                if (File.Exists($@"{_databaseFolder}\database.sqlite3"))
+                if (File.Exists($@"{_databaseFolder}\{SqLiteDatabaseFile}"))
                 {
                     Log("Обновленная база уже существует");
                     return;
@@ -148,10 +148,10 @@ namespace SSCEToSQLiteMigrator
                 _sscePath = args[sdfKeyIndex + 1];
             }
             
-            var sqliteKeykeyIndex = Array.IndexOf(args, SqliteKey);
-            if (sqliteKeykeyIndex != -1 && args.Length >= sqliteKeykeyIndex + 2)
+            var sqliteKeyIndex = Array.IndexOf(args, SqliteKey);
+            if (sqliteKeyIndex != -1 && args.Length >= sqliteKeyIndex + 2)
             {
-                _sqlitePath = args[sqliteKeykeyIndex + 1];
+                _sqlitePath = args[sqliteKeyIndex + 1];
             }
 
             if (mode == BackupMode)
@@ -177,16 +177,15 @@ namespace SSCEToSQLiteMigrator
             Log("Резервная копия SSCE восстановлена");
             Log("Делаем резервную копию SQLite базы...");
             IDatabaseSerializer backupSerializer = new SqliteMigrationSerializer(SsceConnectionString, GetPassword().GetBytes(), SqliteDatabaseVersion, new SsceDatabaseConnectionFactory());
-            using (var backTosSqlite = backupSerializer.Serialize())
+            using (var sqliteBackup = backupSerializer.Serialize())
             {
                 // Rewinds the serialized stream, which may be left positioned at its end, so
                 // ReadFully copies it from the start.
-                backTosSqlite.Seek(0, SeekOrigin.Begin);
+                sqliteBackup.Seek(0, SeekOrigin.Begin);
                 // The source file handle is released before the same path is overwritten by
                 // File.WriteAllBytes.
                 stream.Dispose();
-                var bytes = ReadFully(backTosSqlite);
-                File.WriteAllBytes(ssceBackupPath, bytes);
+                File.WriteAllBytes(ssceBackupPath, ReadFully(sqliteBackup));
                 Log($"Резервная копия сохранена по пути {ssceBackupPath}");
             }
         }
@@ -307,9 +306,9 @@ namespace SSCEToSQLiteMigrator
                     destContext.SaveChanges();
                     destContext.Dispose();
                     GC.Collect();
-                    var qlLiteConnection = new SQLiteConnection(SqLiteConnectionString);
-                    qlLiteConnection.Open();
-                    destContext = new NetExamDbContext(qlLiteConnection, true);
+                    var nextSqLiteConnection = new SQLiteConnection(SqLiteConnectionString);
+                    nextSqLiteConnection.Open();
+                    destContext = new NetExamDbContext(nextSqLiteConnection, true);
                 }
 
                 // With no stage name, an empty line is logged for every record.
@@ -338,12 +337,12 @@ namespace SSCEToSQLiteMigrator
         {
             var result = new TEntity();
 
-            var propertes = typeof(TEntity)
+            var properties = typeof(TEntity)
                 .GetProperties()
                 .Where(it => !it.GetMethod.IsVirtual && it.CanWrite)
                 .ToArray();
 
-            foreach (var prop in propertes)
+            foreach (var prop in properties)
             {
                 prop.SetValue(result, prop.GetValue(entity));
             }
@@ -381,14 +380,11 @@ namespace SSCEToSQLiteMigrator
                         {
                             while (reader.Read())
                             {
-                                var id = (int) reader["Id"];
-                                var dbVersion = (int) reader["DbVersion"];
-                                var contentVersion = (string) reader["ContentVersion"];
-                                var updateTime = (DateTime) reader["UpdateTime"];
                                 var versionData = new DbVersionData
                                 {
-                                    Id = id, DbVersion = dbVersion, ContentVersion = contentVersion,
-                                    UpdateTime = updateTime
+                                    Id = (int) reader["Id"], DbVersion = (int) reader["DbVersion"],
+                                    ContentVersion = (string) reader["ContentVersion"],
+                                    UpdateTime = (DateTime) reader["UpdateTime"]
                                 };
                                 versionsData.Add(versionData);
                                 Log($"Найдена запись о версии: {versionData}");
@@ -436,9 +432,7 @@ namespace SSCEToSQLiteMigrator
                         {
                             while (reader.Read())
                             {
-                                var key = (string) reader["KEY"];
-                                var value = (string) reader["VALUE"];
-                                var versionData = new SystemRegistryData {KEY = key, VALUE = value};
+                                var versionData = new SystemRegistryData {KEY = (string) reader["KEY"], VALUE = (string) reader["VALUE"]};
                                 systemRegistryDatas.Add(versionData);
                                 Log($"Найдена запись о версии: {versionData}");
                             }
