@@ -318,7 +318,7 @@ namespace ReportGenerator
             int columnEnd = column + ColumnPos + ColumnCount - 1;
             int rowStart = row + RowPos;
             int rowEnd = row + RowPos + RowCount - 1;
-            Microsoft.Office.Interop.Excel.Range rangeSheet = (Microsoft.Office.Interop.Excel.Range)sheet.Range[sheet.Cells[rowStart + 1, columnStart + 1], sheet.Cells[rowEnd + 1, columnEnd + 1]];
+            Microsoft.Office.Interop.Excel.Range rangeSheet = sheet.Range[sheet.Cells[rowStart + 1, columnStart + 1], sheet.Cells[rowEnd + 1, columnEnd + 1]];
             // Formula is written before Value, so when both are set the value overwrites the
             // formula result in every cell.
             if (Formula != null)

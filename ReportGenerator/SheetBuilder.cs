@@ -29,12 +29,12 @@ namespace ReportGenerator
         /// The row and column shifts are offsets from where the previous blocks end, not absolute
         /// cell positions.
         /// </summary>
-        public RangeBuilder AddRangeDown(int rowShift, int columntShift)
+        public RangeBuilder AddRangeDown(int rowShift, int columnShift)
         {
             RangeBuilder rangeBuilder = new RangeBuilder
             {
                 RowPos = rowShift,
-                ColumnPos = columntShift,
+                ColumnPos = columnShift,
                 ConnectionType = RangeBuilder.EConnectionType.Down
             };
             RangeList.Add(rangeBuilder);
